@@ -1,0 +1,40 @@
+using System;
+using System.IO;
+using System.Text;
+using System.Security.Cryptography;
+
+namespace GaldaTor
+{
+    public static class Encrypt 
+    {
+        /* Randomizer initialization vector value */
+        private const string initVector = "IV_PLACEHOLDER16";
+
+        private const int keysize = 256;
+
+        public static string DecryptString( string cipherText, string passPhrase )
+       {
+          byte[] initVectorBytes = Encoding.ASCII.GetBytes(initVector);
+          byte[] cipherTextBytes = Convert.FromBase64String( cipherText );
+          PasswordDeriveBytes password = new PasswordDeriveBytes( passPhrase, null );
+
+          byte[] keyBytes = password.GetBytes( keysize / 8 );
+
+          RijndaelManaged symmetricKey = new RijndaelManaged();
+          symmetricKey.Mode = CipherMode.CBC;
+
+          ICryptoTransform decryptor = symmetricKey.CreateDecryptor( keyBytes, initVectorBytes );
+
+          MemoryStream memoryStream = new MemoryStream( cipherTextBytes );
+          CryptoStream cryptoStream = new CryptoStream( memoryStream, decryptor, CryptoStreamMode.Read );
+
+          byte[] plainTextBytes = new byte[cipherTextBytes.Length];
+          int decryptedByteCount = cryptoStream.Read( plainTextBytes, 0, plainTextBytes.Length );
+
+          memoryStream.Close();
+          cryptoStream.Close();
+
+          return Encoding.UTF8.GetString( plainTextBytes, 0, decryptedByteCount );
+       }
+    }
+}

@@ -1,0 +1,136 @@
+using System;
+using System.Diagnostics;
+using System.Windows;
+using QUATENOR.Commdrv;
+using QUATENOR.Commdrv.CdrvLibNet;
+
+
+namespace GaldaTor
+{
+    public class ModemPort : SerialPort, ITargetPort
+    {
+        string _PhoneNumber;
+
+        public ModemPort(
+            string YModemReceiveDirectory,
+            IEventQueue EventQueue,
+            int ComPort, 
+            int BaudRate, 
+            string PhoneNumber)
+            : base(
+            YModemReceiveDirectory,
+            EventQueue,
+            ComPort, 
+            BaudRate)
+        {
+            _PhoneNumber = PhoneNumber;
+        }
+
+        /// <summary>
+        /// Empty finalizer. It releases nothing, so hanging up and closing the port depend on
+        /// ClosePort being called explicitly.
+        /// </summary>
+        ~ModemPort() { }
+
+        public override void OpenPort()
+        {
+            // The base port must be open before dialing, because OpenModem uses _Port and does not
+            // work on a closed port.
+            base.OpenPort();
+
+            OpenModem();
+        }
+
+        // Doesn't work right if Com port is not already open!!!
+        private void OpenModem()
+        {
+            Console.WriteLine("Dialing");
+
+            ModemDialMode DialingMode = ModemDialMode.MDM_Tone;
+
+            // Tone dialing is always used. The number is passed to ModemDial unchanged.
+            CommStatus Status = _Port.ModemDial(DialingMode, _PhoneNumber);
+
+            if (Status != CommStatus.CS_None)
+            {
+                // "CS_None" means no error on dial.
+                string ErrorMessage;
+
+                ErrorMessage = string.Format("Modem Dial Failure: {0}\n", Status);
+
+                Console.WriteLine(ErrorMessage);
+
+                MessageBox.Show(ErrorMessage);
+                // After a dial failure the code only reports the error and asserts. OpenPort then
+                // returns as if it had succeeded, so callers cannot tell a failed dial from a good
+                // connection.
+                Debug.Assert(false, ErrorMessage);
+            }
+            else
+            {
+                Console.WriteLine("Waiting for connection");
+
+                // Wait for modem to dial and connect
+                CommStatus ConnectStatus = _Port.ModemConnect();
+
+                switch (ConnectStatus)
+                {
+                    case CommStatus.CS_NoModemResponse:
+                        Console.WriteLine("No Modem Response");
+                        break;
+                    case CommStatus.CS_NoDialTone:
+                        Console.WriteLine("No Dial Tone");
+                        break;
+                    case CommStatus.CS_NumberIsBusy:
+                        Console.WriteLine("Number is busy");
+                        break;
+                    case CommStatus.CS_None:
+                        Console.WriteLine("Modem Connected");
+                        break;
+                    case CommStatus.CS_NoAnswer:
+                        Console.WriteLine("No Answer");
+                        break;
+                    case CommStatus.CS_ConnectUnknown:
+                        Console.WriteLine("Unknown");
+                        // Only an unknown connect result throws. No answer, busy, no dial tone and
+                        // no modem response are logged, and OpenPort then returns normally.
+                        throw new Exception("Contoso Serial Modem Unknown Eception - Can occur when a call is " +
+                            "answered as a voice call instead of serial modem call.");
+                    default:
+                        Debug.Assert(false, "Modem Connect condition not handled: ",
+                             ConnectStatus.ToString());
+                        break;
+                }
+            }
+
+            Console.WriteLine("Hit <RETURN> to exit");
+            // This blocks the calling thread until a line is read from the console, on every open,
+            // whether or not the connection succeeded.
+            Console.ReadLine();
+        }
+
+        public void ClosePort()
+        {
+            // Hang up first, while the port is still open. CloseModem fails once the base port is
+            // closed.
+            CloseModem();
+            base.ClosePort();
+        }
+
+        // Doesn't work right if Com port is not already open!!!
+        private void CloseModem()
+        {
+            Console.WriteLine("Hanging up");
+
+            CommStatus HangupResult = _Port.ModemHangup();
+                
+            if (HangupResult != CommStatus.CS_None) 
+            {
+                Console.WriteLine("Error hanging up phone");
+                // On a hangup error this blocks for console input. The base port is still closed
+                // afterwards.
+                Console.ReadLine();                        
+            }
+        }
+   } // class ModemPort
+} // namespace GaldaTor;
