@@ -317,7 +317,7 @@ namespace QUATENOR.Commdrv
 
         /// <summary>
         /// Init, Transfer and Cleanup are passed through the same entry point. FTPcb is an out
-        /// parameter, so the native side fills the whole 28-byte FileTransferInfo block on return.
+        /// parameter, so the native side fills the whole FileTransferInfo block on return.
         /// </summary>
         [DllImport("cdrvxf32.dll", EntryPoint = "XferFiles", CharSet = CharSet.Ansi)]
         protected static extern TransferFilesStatus XferFilesCS(TransferFilesCommand cmd, int Port, TransferFilesDirection direction,
@@ -574,32 +574,23 @@ namespace QUATENOR.Commdrv
 		#region structures MARSHALLING
 
 		/// <summary>
-		/// Explicit offsets assume 4-byte pointers, so FName fills offsets 0-3 and the six ints
-		/// follow at 4, 8, ..., 24. That gives 4 + 6 * 4 = 28 bytes, matching Size. In a 64-bit
-		/// process the pointer grows to 8 bytes and overlaps CurrentBlock, so the process must stay
-		/// 32-bit or every offset and Size must move together.
+		/// Sequential layout follows the driver's C struct: FName is a pointer (4 bytes in a 32-bit
+		/// process, 8 in a 64-bit one) and the six ints follow it, so the block holds in both.
 		/// </summary>
-		[StructLayout(LayoutKind.Explicit, Size = 28)]
+		[StructLayout(LayoutKind.Sequential)]
 		protected struct FileTransferInfo
 		{
 		  /// <summary>
 		  /// LPStr marshals FName as a pointer to an ANSI string, in line with the Ansi char sets
 		  /// used on the transfer imports.
 		  /// </summary>
-		  [FieldOffset(0)]
 		  [MarshalAs(UnmanagedType.LPStr)]
 		  public string FName;
-		  [FieldOffset(4)]
 		  public int CurrentBlock;
-		  [FieldOffset(8)]
 		  public int NumberOfBytes;
-		  [FieldOffset(12)]
 		  public int OffsetBytes;
-		  [FieldOffset(16)]
 		  public int TotalErrorCount;
-		  [FieldOffset(20)]
 		  public int CurrentErrorCount;
-		  [FieldOffset(24)]
 		  public int FileSize;
 		}
 

@@ -995,7 +995,7 @@ namespace QUATENOR.Commdrv
 		}
 		public CommStatus ModemVolume(ModemVolumeStatus Status)
 		{
-			if (ModemSpeakerCS(Port, (int)Status) == -1)
+			if (ModemVolumeCS(Port, (int)Status) == -1)
 			{
 				return CommStatus.Unknown;
 			}
