@@ -2,7 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Windows;
 using QUATENOR.Commdrv;
-using QUATENOR.Commdrv.CdrvLibNet;
+using static QUATENOR.Commdrv.CdrvLibNet;
 
 
 namespace GaldaTor
@@ -46,14 +46,14 @@ namespace GaldaTor
         {
             Console.WriteLine("Dialing");
 
-            ModemDialMode DialingMode = ModemDialMode.MDM_Tone;
+            ModemDialMode DialingMode = ModemDialMode.Tone;
 
             // Tone dialing is always used. The number is passed to ModemDial unchanged.
             CommStatus Status = _Port.ModemDial(DialingMode, _PhoneNumber);
 
-            if (Status != CommStatus.CS_None)
+            if (Status != CommStatus.NoError)
             {
-                // "CS_None" means no error on dial.
+                // "NoError" means no error on dial.
                 string ErrorMessage;
 
                 ErrorMessage = string.Format("Modem Dial Failure: {0}\n", Status);
@@ -75,22 +75,22 @@ namespace GaldaTor
 
                 switch (ConnectStatus)
                 {
-                    case CommStatus.CS_NoModemResponse:
+                    case CommStatus.NoModemResponse:
                         Console.WriteLine("No Modem Response");
                         break;
-                    case CommStatus.CS_NoDialTone:
+                    case CommStatus.NoDialTone:
                         Console.WriteLine("No Dial Tone");
                         break;
-                    case CommStatus.CS_NumberIsBusy:
+                    case CommStatus.NumberBusy:
                         Console.WriteLine("Number is busy");
                         break;
-                    case CommStatus.CS_None:
+                    case CommStatus.NoError:
                         Console.WriteLine("Modem Connected");
                         break;
-                    case CommStatus.CS_NoAnswer:
+                    case CommStatus.NoAnswer:
                         Console.WriteLine("No Answer");
                         break;
-                    case CommStatus.CS_ConnectUnknown:
+                    case CommStatus.Unknown:
                         Console.WriteLine("Unknown");
                         // Only an unknown connect result throws. No answer, busy, no dial tone and
                         // no modem response are logged, and OpenPort then returns normally.
@@ -124,7 +124,7 @@ namespace GaldaTor
 
             CommStatus HangupResult = _Port.ModemHangup();
                 
-            if (HangupResult != CommStatus.CS_None) 
+            if (HangupResult != CommStatus.NoError) 
             {
                 Console.WriteLine("Error hanging up phone");
                 // On a hangup error this blocks for console input. The base port is still closed

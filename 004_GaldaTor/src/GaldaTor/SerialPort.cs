@@ -60,7 +60,7 @@ namespace GaldaTor
             //
             OpenPort();
 
-            if(_Status == QUATENOR.Commdrv.CdrvLibNet.CommStatus.CdrvNoError)
+            if(_Status == QUATENOR.Commdrv.CdrvLibNet.CommStatus.NoError)
             {
                 Console.WriteLine("***WespToWin*** Success - COM Port Connected");
             }
@@ -103,7 +103,7 @@ namespace GaldaTor
             // The 1st function to call will be SetFileSpec which specifies the file(s) you want to send
             Status = Port.SetFileSpec("C:\\tmp\\*.*");
 
-            if (Status != QUATENOR.Commdrv.CdrvLibNet.CommStatus.CdrvNoError)
+            if (Status != QUATENOR.Commdrv.CdrvLibNet.CommStatus.NoError)
             {
                 Console.WriteLine("SetFileSpec Error == {0}", Status);
                 Port.ClearFileSpec();
@@ -114,7 +114,7 @@ namespace GaldaTor
                 // 2nd set File spec
                 Status = Port.SetFileSpec("C:\\tmp\\*.*");
 
-                if (Status != QUATENOR.Commdrv.CdrvLibNet.CommStatus.CdrvNoError)
+                if (Status != QUATENOR.Commdrv.CdrvLibNet.CommStatus.NoError)
                 {
                     Console.WriteLine("SetFileSpec Error == {0}", Status);
                     Port.ClearFileSpec();
@@ -123,8 +123,8 @@ namespace GaldaTor
                 else
                 {
                     // Send files. YModem supports up to 1000 filenames
-                    Status = Port.SendFiles(QUATENOR.Commdrv.CdrvLibNet.FileXferProt.CdrvFileXfrYModem, "*.*", true);
-                    if (Status != QUATENOR.Commdrv.CdrvLibNet.CommStatus.CdrvNoError)
+                    Status = Port.SendFiles(QUATENOR.Commdrv.CdrvLibNet.FileXferProt.Ymodem, "*.*", true);
+                    if (Status != QUATENOR.Commdrv.CdrvLibNet.CommStatus.NoError)
                     {
                         Console.WriteLine("SendFiles Error == {0}", Status);
                     }
@@ -132,7 +132,7 @@ namespace GaldaTor
                     // Clear the file spec
                     Status = Port.ClearFileSpec();
 
-                    if (Status != QUATENOR.Commdrv.CdrvLibNet.CommStatus.CdrvNoError)
+                    if (Status != QUATENOR.Commdrv.CdrvLibNet.CommStatus.NoError)
                     {
                         {
                             Console.WriteLine("ClearFileSpec Error == {0}", Status);
@@ -144,7 +144,7 @@ namespace GaldaTor
                     //
                     Status = Port.CloseComPort();
 
-                    if (Status != QUATENOR.Commdrv.CdrvLibNet.CommStatus.CdrvNoError)
+                    if (Status != QUATENOR.Commdrv.CdrvLibNet.CommStatus.NoError)
                     {
                         Console.WriteLine("CloseComPort Error #{0}", Status);
                         Console.ReadLine();
@@ -205,7 +205,7 @@ namespace GaldaTor
             //
             _Status = _Port.OpenComPort(_ComPort, INBUFLEN,OUTBUFLEN);
 
-            if (_Status != QUATENOR.Commdrv.CdrvLibNet.CommStatus.CdrvNoError)
+            if (_Status != QUATENOR.Commdrv.CdrvLibNet.CommStatus.NoError)
             {
                 Console.WriteLine("OpenComPort Error #{0}", _Status);
                 Console.ReadLine();
@@ -215,12 +215,12 @@ namespace GaldaTor
                 //
                 // Set port
                 //
-                _Status = _Port.SetPortCharacteristics(_BaudRate, QUATENOR.Commdrv.CdrvLibNet.Parity.CdrvNoParity,
-                    QUATENOR.Commdrv.CdrvLibNet.Length.CdrvLen8,
-                    QUATENOR.Commdrv.CdrvLibNet.Stopbit.CdrvStop1,
-                    QUATENOR.Commdrv.CdrvLibNet.FlowControl.CdrvXonXoffControl);
+                _Status = _Port.SetPortCharacteristics(_BaudRate, QUATENOR.Commdrv.CdrvLibNet.Parity.None,
+                    QUATENOR.Commdrv.CdrvLibNet.Length.Eight,
+                    QUATENOR.Commdrv.CdrvLibNet.Stopbit.One,
+                    QUATENOR.Commdrv.CdrvLibNet.FlowControl.Software);
 
-                if (_Status != QUATENOR.Commdrv.CdrvLibNet.CommStatus.CdrvNoError)
+                if (_Status != QUATENOR.Commdrv.CdrvLibNet.CommStatus.NoError)
                 {
                     string Msg = String.Format("SetPortCharacteristics Error #{0}\n", _Status);
                     MessageBox.Show(Msg);
@@ -229,7 +229,7 @@ namespace GaldaTor
         }
         public void ClosePort()
         {
-            if ((_Status = _Port.CloseComPort()) != QUATENOR.Commdrv.CdrvLibNet.CommStatus.CdrvNoError)
+            if ((_Status = _Port.CloseComPort()) != QUATENOR.Commdrv.CdrvLibNet.CommStatus.NoError)
             {
                 Debug.Assert(false, "Serial port did not close");
                 string msg = String.Format("CloseComPort Error #{0}\n", _Status);
@@ -260,7 +260,7 @@ namespace GaldaTor
         {
             QUATENOR.Commdrv.CdrvLibNet.CommStatus Status;
 
-            if ((Status = _Port.SendFiles(QUATENOR.Commdrv.CdrvLibNet.FileXferProt.CdrvFileXfrXModem1K, FilePathName, true)) != QUATENOR.Commdrv.CdrvLibNet.CommStatus.CdrvNoError)
+            if ((Status = _Port.SendFiles(QUATENOR.Commdrv.CdrvLibNet.FileXferProt.Xmodem1k, FilePathName, true)) != QUATENOR.Commdrv.CdrvLibNet.CommStatus.NoError)
             {
                 string msg = "Send File Transfer Error =>" + Status.ToString();
                 MessageBox.Show(msg);
@@ -271,7 +271,7 @@ namespace GaldaTor
         {
             QUATENOR.Commdrv.CdrvLibNet.CommStatus Status;
 
-            if ((Status = _Port.ReceiveFiles(QUATENOR.Commdrv.CdrvLibNet.FileXferProt.CdrvFileXfrXModem1K, _YModemReceiveDirectory, true)) != QUATENOR.Commdrv.CdrvLibNet.CommStatus.CdrvNoError)
+            if ((Status = _Port.ReceiveFiles(QUATENOR.Commdrv.CdrvLibNet.FileXferProt.Xmodem1k, _YModemReceiveDirectory, true)) != QUATENOR.Commdrv.CdrvLibNet.CommStatus.NoError)
             {
                 string msg = "Receive File Transfer Error =>" + Status.ToString();
                 MessageBox.Show(msg);

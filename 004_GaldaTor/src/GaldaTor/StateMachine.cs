@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using Stateless;
 using TalbezoLogger;
-using GaldaTor.Properties;
 using System.Windows;
 using System.Windows.Threading;
 using System.Threading;

@@ -9,7 +9,7 @@ namespace GaldaTor
     /// </summary>
     public class WespCommand : IWespCommand
     {
-        private const int  ARGUMENT_OFFSET = 2;
+        private const int  ARGUMENT_OFFSET = 3;
         private string[] CommandComponents;
         private int Length;
         public WespCommand(string WespCommand)                                  //  "COMMAND_TYPE    COMMAND_NAME   REPLY_TYPE  ARGUMENT"
@@ -48,8 +48,8 @@ namespace GaldaTor
         }
         public string Argument(int ArgNum)
         {
-            // ArgNum 0 maps to index 2, the same field ReportType returns. For "A B C D",
-            // Argument(0) is "C" and Argument(1) is "D".
+            // ArgNum 0 maps to index 3, the first field after REPLY_TYPE. For "A B C D E",
+            // Argument(0) is "D" and Argument(1) is "E".
             int EndArg = ARGUMENT_OFFSET + ArgNum;                              //  "ARGUMENT": These have an index based on command and argument number
             if (EndArg < Length && ArgNum >= 0)
                 return GetComponent(EndArg);                                    //  Return the Arg

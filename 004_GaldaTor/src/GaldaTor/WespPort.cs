@@ -8,7 +8,6 @@ using System.Net.Sockets;                       //  Need for socket functions
 using System.Text;                              //  Need for ASCII Encoder
 using System.Windows;
 using System.Windows.Threading;
-using GaldaTor.Properties;
 
 namespace GaldaTor
 {
@@ -60,12 +59,13 @@ namespace GaldaTor
                 TcpClient client = tcpListener.AcceptTcpClient();
                 connectedClients++;
                 //create a thread to handle communication with connected client
+                // Background like the listener, so an open client connection does not keep the
+                // process running after the window is closed.
                 Thread clientThread = new Thread(new ParameterizedThreadStart(HandleClientComm))
                 {
+                    IsBackground = true,
                     Name = "Wesp Port 2"
                 };
-                // Client threads keep the default foreground setting, so an open client connection
-                // keeps the process running.
                 clientThread.Start(client);
             }
         }

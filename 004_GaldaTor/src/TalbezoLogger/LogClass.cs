@@ -100,8 +100,8 @@ namespace TalbezoLogger
             AssertTextWriterTraceListener myWriter = new AssertTextWriterTraceListener();
             myWriter.Writer = new StreamWriter(LogFilePathName);
             Trace.AutoFlush = true;
-            Debug.Listeners.Clear();
-            Debug.Listeners.Add(myWriter);
+            Trace.Listeners.Clear();
+            Trace.Listeners.Add(myWriter);
         }
 
         private static string GetServerLogName()

@@ -279,6 +279,8 @@ namespace YModem
           }
           else
           {
+            // 0 bytes: the link is closed (ShutDown, or the target hung up), so the thread ends.
+            return;
           }
         }
       }

@@ -14,7 +14,7 @@ namespace YModem
         private const int PADDING_BYTE = 0;
         private const byte END_OF_FILE_BYTE_TO_SEND = 0x04;
 
-        PortType _PortType = PortType.Ethernet;
+        YModem.PortType _PortType = YModem.PortType.Ethernet;
 
         private WespToWin _Parent;
         public string _IpAddress;

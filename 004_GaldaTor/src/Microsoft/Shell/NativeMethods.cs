@@ -59,5 +59,13 @@ namespace Microsoft.Shell
         public delegate IntPtr MessageHandler(WM uMsg, IntPtr wParam, IntPtr lParam, out bool handled);
     }
 
+    /// <summary>
+    /// Window message identifiers, as MessageHandler receives them; no message is handled by name
+    /// here.
+    /// </summary>
+    internal enum WM
+    {
+    }
+
     // ReSharper restore InconsistentNaming
 }
