@@ -63,6 +63,10 @@ namespace Talbezo.Tests
 		public void ModemConnectsOnlyAfterDialAndHoldsCarrierUntilHangup()
 		{
 			Assert.Equal(CommStatus.NoError, _Port.OpenComPort(Com, 4096, 4096));
+			Assert.Equal(CommStatus.NoError, _Port.ModemInit("ATZ"));
+			// The string stays the driver's: reading it twice gives it twice.
+			Assert.Equal("ATZ", _Port.ModemGetString(ModemStringCode.ModemInit));
+			Assert.Equal("ATZ", _Port.ModemGetString(ModemStringCode.ModemInit));
 
 			Assert.Equal(CommStatus.NoDialTone, _Port.ModemConnect());
 			Assert.Equal(CommStatus.NoError, _Port.ModemDial(ModemDialMode.Tone, "5551234"));

@@ -188,11 +188,11 @@ namespace QUATENOR.Commdrv
         protected static extern int ModemGetSRegisterCS(int Port, int SReg);
 
         /// <summary>
-        /// The return type is string, so the marshaller turns the returned native pointer into a
-        /// managed string and takes ownership of that pointer.
+        /// The driver returns a pointer to its own string, so the return type is IntPtr: the
+        /// caller copies the string out and the driver keeps ownership of that pointer.
         /// </summary>
         [DllImport("cdrvhf32.dll", EntryPoint = "ModemGetString", CharSet = CharSet.Ansi)]
-        protected static extern string ModemGetStringCS(int Port, int code);
+        protected static extern IntPtr ModemGetStringCS(int Port, int code);
 
         [DllImport("cdrvhf32.dll", EntryPoint = "ModemGetValue", CharSet = CharSet.Ansi)]
         protected static extern int ModemGetValueCS(int Port, int code);

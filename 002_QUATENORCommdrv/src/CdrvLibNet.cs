@@ -42,9 +42,9 @@ namespace QUATENOR.Commdrv
 			{
 				switch (ret)
 				{
-					case 28:
+					case -28:
 						return CommStatus.MemoryAllocation;
-					case 49:
+					case -49:
 						return CommStatus.ThreadCreation;
 					default:
 						return CommStatus.InvalidComPort;
@@ -908,7 +908,7 @@ namespace QUATENOR.Commdrv
 		}
 		public string ModemGetString(ModemStringCode Code)
 		{
-			return ModemGetStringCS(Port, (int)Code);
+			return System.Runtime.InteropServices.Marshal.PtrToStringAnsi(ModemGetStringCS(Port, (int)Code));
 		}
 		public int ModemGetValue(ModemValueCode Code)
 		{

@@ -401,10 +401,10 @@ int ModemModifyString(int port, int code, const char *str)
 	return 0;
 }
 
-char *ModemGetString(int port, int code)        /* malloc'd: .NET frees it */
+char *ModemGetString(int port, int code)        /* the driver's own string: the caller copies it */
 {
 	Port *p = get(port);
-	return p && code >= 0 && code <= 25 ? strdup(p->string[code] ? p->string[code] : "") : NULL;
+	return p && code >= 0 && code <= 25 ? (p->string[code] ? p->string[code] : "") : NULL;
 }
 
 int ModemModifyValue(int port, int code, int value)
