@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using GaldaTor;
 using Xunit;
 
@@ -68,6 +70,35 @@ namespace Talbezo.Tests
 			int port;
 
 			Assert.Throws<FormatException>(() => new ClientSettings().GetGaldaTorPortSettings(out port));
+		}
+
+		[Fact]
+		public void YModemSendEndsWhenTheReceiverFallsSilentAfterEndOfFile()
+		{
+			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			string file = Path.Combine(Path.GetTempPath(), "galdator-ymodem.bin");
+			byte[] content = new byte[1500];
+			new Random(5).NextBytes(content);
+			File.WriteAllBytes(file, content);
+			try
+			{
+				YModem.YModem ymodem = new YModem.YModem(YModem.YModem.Variants.XModem1K, YModem.YModem.PortType.Ethernet, 0, 0x04, "127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+				ymodem.Initialize();
+				using TcpClient client = listener.AcceptTcpClient();
+				NetworkStream target = client.GetStream();
+				target.ReadTimeout = 10000;
+				ymodem.SendInactivityTimeoutMillisec = 1000;
+
+				ymodem.SendFile(file);
+				AlvoFenTests.ReceiveUntilEndOfFile(target, "galdator-ymodem.bin", content);
+				AlvoFenTests.AssertSendEnds(ymodem);
+			}
+			finally
+			{
+				listener.Stop();
+				File.Delete(file);
+			}
 		}
 	}
 }

@@ -192,6 +192,7 @@ namespace AlvoFen
             if ( e.Key == System.Windows.Input.Key.Return)
             {
                 SendTextToTarget();
+                e.Handled = true;
             }
             else if ( e.Key == System.Windows.Input.Key.Escape)
             {

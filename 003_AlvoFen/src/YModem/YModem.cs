@@ -247,11 +247,11 @@ namespace YModem
        
             try
                 {
-                FileStream FileIn = new FileStream(FilePathName, FileMode.Open, FileAccess.Read, FileShare.Read);
-                BinaryReader BinReader = new BinaryReader(FileIn);        // Reads a primitive data type as a specific set
+                using FileStream FileIn = new FileStream(FilePathName, FileMode.Open, FileAccess.Read, FileShare.Read);
+                using BinaryReader BinReader = new BinaryReader(FileIn);        // Reads a primitive data type as a specific set
                 BinReader.BaseStream.Position = 0;
                 // Convert.ToInt32 throws for files over int.MaxValue bytes. The exception is
-                // caught below and logged, and nothing is sent.
+                // caught below and logged, and the transfer is cancelled.
                 int bytesInFile = Convert.ToInt32(FileIn.Length);
 
 
@@ -268,6 +268,7 @@ namespace YModem
                 LogException(MethodBase.GetCurrentMethod().Name);
                
                 Debug.Assert(false, "File handling exception:", ex.Message);
+                CancelBatchFileTransfer();
                 }
 
             }
@@ -623,7 +624,7 @@ namespace YModem
                 FileInfo fInfo = new FileInfo(_FilePathName);
 
                 // Convert.ToInt32 throws for files over int.MaxValue bytes. The exception is
-                // caught below and nothing is sent.
+                // caught below and the transfer is cancelled.
                 int length = Convert.ToInt32(fInfo.Length);
 
                 // Start of Transmission - send file name and other info
@@ -637,6 +638,7 @@ namespace YModem
                 LogException(System.Reflection.MethodBase.GetCurrentMethod().Name);
 
                 Debug.Assert(false, "File handling exception:", ex.Message);
+                CancelBatchFileTransfer();
             }
         }
 
@@ -935,6 +937,7 @@ namespace YModem
                         {
 
                         FileInitiationByteToSend = NAK;
+                        Variant = Variants.XModemChecksum;
                         _NumFileInitiationBytesSent = 0;
 
                         }
@@ -1853,6 +1856,12 @@ namespace YModem
             if (NumUserDataBytesAddedToCurrentPacket > 0)
                 {
                 TransmitPacket();
+                if (!PacketSuccessfullySent)
+                    {
+                    Abort();
+                    _TerminationReason = TerminationReasonEnum.TooManyRetries;
+                    return 0;
+                    }
                 _TotalUserDataBytesSent += NumUserDataBytesAddedToCurrentPacket;
                 }
 
@@ -1861,8 +1870,8 @@ namespace YModem
             // The loop sends the end-of-file byte up to MaxSenderRetries + 1 times, which is 11
             // with the default of 10. The handler does not release this wait when a NAK arrives.
             // Abort releases it, either the call made after the final header packet in
-            // TbbSendBatchState_1 or the inactivity watchdog.
-            while (EndOfFileAcknowledgementReceived == false && NumRetries <= MaxSenderRetries)
+            // TbbSendBatchState_1 or the inactivity watchdog, and an abort ends the loop.
+            while (EndOfFileAcknowledgementReceived == false && NumRetries <= MaxSenderRetries && !TerminateSend)
                 {
                 WaitForResponseFromReceiver.Reset();
                 Port.Write(new byte[1] { EndOfFileByteToSend }, 0, 1);

@@ -174,8 +174,8 @@ namespace YModem
             LogClass.LogFile(LogClass.LogFilter.LEVEL_5, "IN function XferFile", "",LogClass.LogType.CUSTOMER_SITE);
             try
             {
-                FileStream fs = new FileStream(FilePathName, FileMode.Open, FileAccess.Read, FileShare.Read);
-                BinaryReader bfs = new BinaryReader(fs);
+                using FileStream fs = new FileStream(FilePathName, FileMode.Open, FileAccess.Read, FileShare.Read);
+                using BinaryReader bfs = new BinaryReader(fs);
                 bfs.BaseStream.Position = 0;
                 // The whole file is read into memory. Files over Int32.MaxValue bytes throw an
                 // OverflowException, which is caught below.
@@ -190,6 +190,7 @@ namespace YModem
             {
                 LogException(MethodBase.GetCurrentMethod().Name);
                 Debug.Assert(false, "File handling exception:", e.Message);
+                CancelBatchFileTransfer();
             };
             
         }
@@ -455,6 +456,7 @@ namespace YModem
             {
                 LogException(MethodBase.GetCurrentMethod().Name);
                 Debug.Assert(false, "File handling exception:", e.Message);
+                CancelBatchFileTransfer();
             };
 
         }
@@ -752,6 +754,7 @@ namespace YModem
                     if (fileInitiationByteToSend == C && ReceiverFallBackAllowed)
                     {
                         fileInitiationByteToSend = NAK;
+                        Variant = Variants.XModemChecksum;
                         _NumFileInitiationBytesSent = 0;
                     }
                     else
@@ -1610,18 +1613,25 @@ namespace YModem
         private int _TotalUserDataBytesSent = 0;
         public int EndFile()
         {
-            // The partial last packet goes out padded. Its user bytes are counted as sent even if
-            // it was not acknowledged.
+            // The partial last packet goes out padded. Its user bytes are counted as sent once it
+            // is acknowledged, and the send ends if it is not.
             if (NumUserDataBytesAddedToCurrentPacket > 0)
             {
                 TransmitPacket();
+                if (!PacketSuccessfullySent)
+                {
+                    Abort();
+                    _TerminationReason = TerminationReasonEnum.TooManyRetries;
+                    return 0;
+                }
                 _TotalUserDataBytesSent += NumUserDataBytesAddedToCurrentPacket;
             }
             CurrentState = States.SenderAwaitingEndOfFileConfirmation;
             int numEndOfFileRetries = 0;
             // The end-of-file byte is written at most MaxSenderRetries + 1 times, 11 with the
-            // defaults. Each wait ends only on a NAK handled in Port_DataReceived, or on Abort.
-            while (!EndOfFileAcknowledgementReceived && numEndOfFileRetries <= MaxSenderRetries)
+            // defaults. Each wait ends only on a NAK handled in Port_DataReceived, or on Abort,
+            // which also ends the loop.
+            while (!EndOfFileAcknowledgementReceived && numEndOfFileRetries <= MaxSenderRetries && !TerminateSend)
             {
                 WaitForResponseFromReceiver.Reset();
                 Port.Write(new[] { EndOfFileByteToSend }, 0, 1);
