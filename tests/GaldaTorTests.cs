@@ -1,12 +1,19 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using GaldaTor;
+using QUATENOR.Commdrv;
 using Xunit;
+using YModem;
 
 namespace Talbezo.Tests
 {
 	/// <summary>
-	/// GaldaTor's classes that hold no WPF type: the client's command and the site's settings.
+	/// GaldaTor's classes that hold no WPF type: the client's command, the site's settings and the target links.
 	/// </summary>
 	public class GaldaTorTests : IDisposable
 	{
@@ -68,6 +75,76 @@ namespace Talbezo.Tests
 			int port;
 
 			Assert.Throws<FormatException>(() => new ClientSettings().GetGaldaTorPortSettings(out port));
+		}
+
+		[Fact]
+		public void EventQueueReleasesASerialTargetWhenItsScanFails()
+		{
+			// No server to fire the boot prompt's trigger at, so the scan throws.
+			EventQueue queue = new EventQueue(null) { IsSerialPort = TargetType.SERIAL };
+			queue.Initialize();
+			Thread target = new Thread(() => queue.Put(Source.TARGET, "ESI-600 Boot Loader")) { IsBackground = true };
+			target.Start();
+
+			Assert.True(target.Join(5000));
+		}
+
+		[Fact]
+		public void ModemHangsUpWhenItsWorkerClosesThePort()
+		{
+			// ShutDown's kill path on the worker, on a connected line (COM4: no other test class opens it).
+			ModemPort modem = new ModemPort("", null, 4, 9600, "5550100");
+			modem._Port = new CdrvLibNet();
+			try
+			{
+				modem._Port.OpenComPort(4, 1024, 1024);
+				modem._Port.ModemDial(CdrvLibNet.ModemDialMode.Tone, "5550100");
+				Assert.Equal(CdrvLibNet.CommStatus.NoError, modem._Port.ModemConnect());
+				modem._KillThread = true;
+				modem.ThreadProc();
+				Assert.False(modem._Port.IsCarrierDetect());
+			}
+			finally
+			{
+				modem._Port.CloseComPort();
+			}
+		}
+
+		[Fact]
+		public void EthernetPortDeStuffsAPairSplitAcrossTwoReads()
+		{
+			EthernetPort port = new EthernetPort(null, "127.0.0.1", 0);
+			byte[] first, second;
+
+			port.DeStuffData(new byte[] { 0x41, 0xFF }, out first, 2);
+			port.DeStuffData(new byte[] { 0xFF, 0x42 }, out second, 2);
+
+			Assert.Equal(new byte[] { 0x41, 0xFF, 0x42 }, first.Concat(second));
+		}
+
+		[Fact]
+		public void EthernetPortFreesItsArbiterWhenAHandlerThrows()
+		{
+			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			try
+			{
+				// No parent takes the data, so the handler throws.
+				EthernetPort port = new EthernetPort(null, "127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+				port.Initialize();
+				using TcpClient target = listener.AcceptTcpClient();
+				target.GetStream().Write(Encoding.ASCII.GetBytes("login: "));
+				for (int i = 0; i < 50 && port.BytesToRead == 0; i++) Thread.Sleep(100);
+				Thread.Sleep(300);
+
+				Thread setter = new Thread(() => port.SetArbiter(EthernetPort.ArbiterMode.DIRECT)) { IsBackground = true };
+				setter.Start();
+				Assert.True(setter.Join(5000));
+			}
+			finally
+			{
+				listener.Stop();
+			}
 		}
 	}
 }

@@ -16,20 +16,21 @@ namespace GaldaTor
        {
           byte[] initVectorBytes = Encoding.ASCII.GetBytes(initVector);
           byte[] cipherTextBytes = Convert.FromBase64String( cipherText );
-          PasswordDeriveBytes password = new PasswordDeriveBytes( passPhrase, null );
+          using PasswordDeriveBytes password = new PasswordDeriveBytes( passPhrase, null );
 
           byte[] keyBytes = password.GetBytes( keysize / 8 );
 
-          RijndaelManaged symmetricKey = new RijndaelManaged();
+          using RijndaelManaged symmetricKey = new RijndaelManaged();
           symmetricKey.Mode = CipherMode.CBC;
 
-          ICryptoTransform decryptor = symmetricKey.CreateDecryptor( keyBytes, initVectorBytes );
+          using ICryptoTransform decryptor = symmetricKey.CreateDecryptor( keyBytes, initVectorBytes );
 
-          MemoryStream memoryStream = new MemoryStream( cipherTextBytes );
-          CryptoStream cryptoStream = new CryptoStream( memoryStream, decryptor, CryptoStreamMode.Read );
+          using MemoryStream memoryStream = new MemoryStream( cipherTextBytes );
+          using CryptoStream cryptoStream = new CryptoStream( memoryStream, decryptor, CryptoStreamMode.Read );
 
           byte[] plainTextBytes = new byte[cipherTextBytes.Length];
-          int decryptedByteCount = cryptoStream.Read( plainTextBytes, 0, plainTextBytes.Length );
+          // Reads until the buffer is full or the stream ends: a single Read may return less.
+          int decryptedByteCount = cryptoStream.ReadAtLeast( plainTextBytes, plainTextBytes.Length, false );
 
           memoryStream.Close();
           cryptoStream.Close();

@@ -33,6 +33,12 @@ namespace GaldaTor
         /// </summary>
         static private Object _QueueLock = new Object();
 
+        /// <summary>
+        /// Guards TargetPortData, which Put appends to while the worker thread trims it. Not
+        /// _QueueLock, which a serial producer holds while it waits for the worker.
+        /// </summary>
+        private Object _TargetDataLock = new Object();
+
         // App Constructor
         public EventQueue(WespToWin Parent)
         {
@@ -97,7 +103,10 @@ namespace GaldaTor
 
                             // Appended because a prompt can arrive split across several reads. The
                             // property starts null, and null += Data yields Data.
-                            TargetPortData += Data;
+                            lock (_TargetDataLock)
+                            {
+                                TargetPortData += Data;
+                            }
 
                             SerialRxProcess();
                             break;
@@ -150,8 +159,8 @@ namespace GaldaTor
                     // arrives.
                     _RxPortEventLock.WaitOne();
                     TargetRxFireStateMachine();
-                    // Skipped if the scan throws, in which case a serial producer stays blocked
-                    // until TargetPortRelease is called.
+                    // Skipped if the scan throws, in which case the handler below releases a
+                    // serial producer.
                     _EventQueHoldEventLock.Set();
 
                 }
@@ -159,6 +168,7 @@ namespace GaldaTor
                 {
                     LogException(MethodBase.GetCurrentMethod().Name);
                     Debug.Assert(false, "RX event fire thread exception:", exception.Message);
+                    _EventQueHoldEventLock.Set();
                 }
             }
 
@@ -239,17 +249,20 @@ namespace GaldaTor
         /// </summary>
         private bool BufferContains(string SearchString)
         {
-            if (TargetPortData.Contains(SearchString))
+            lock (_TargetDataLock)
             {
-                int index = TargetPortData.IndexOf(SearchString);
-                int length = index + SearchString.Length;
+                if (TargetPortData.Contains(SearchString))
+                {
+                    int index = TargetPortData.IndexOf(SearchString);
+                    int length = index + SearchString.Length;
 
-                TargetPortData = TargetPortData.Remove(0, length);
-                return true;
+                    TargetPortData = TargetPortData.Remove(0, length);
+                    return true;
 
+                }
+                else
+                    return false;
             }
-            else
-                return false;
         }
 
 

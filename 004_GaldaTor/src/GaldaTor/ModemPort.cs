@@ -38,7 +38,10 @@ namespace GaldaTor
             // work on a closed port.
             base.OpenPort();
 
-            OpenModem();
+            if (_Status == CommStatus.NoError)
+            {
+                OpenModem();
+            }
         }
 
         // Doesn't work right if Com port is not already open!!!
@@ -61,10 +64,10 @@ namespace GaldaTor
                 Console.WriteLine(ErrorMessage);
 
                 MessageBox.Show(ErrorMessage);
-                // After a dial failure the code only reports the error and asserts. OpenPort then
-                // returns as if it had succeeded, so callers cannot tell a failed dial from a good
-                // connection.
+                // After a dial failure the error is reported and asserted, and left in _Status, so
+                // Initialize sees that the port is not connected.
                 Debug.Assert(false, ErrorMessage);
+                _Status = Status;
             }
             else
             {
@@ -72,6 +75,7 @@ namespace GaldaTor
 
                 // Wait for modem to dial and connect
                 CommStatus ConnectStatus = _Port.ModemConnect();
+                _Status = ConnectStatus;
 
                 switch (ConnectStatus)
                 {
@@ -93,7 +97,7 @@ namespace GaldaTor
                     case CommStatus.Unknown:
                         Console.WriteLine("Unknown");
                         // Only an unknown connect result throws. No answer, busy, no dial tone and
-                        // no modem response are logged, and OpenPort then returns normally.
+                        // no modem response are logged and left in _Status for Initialize.
                         throw new Exception("Contoso Serial Modem Unknown Eception - Can occur when a call is " +
                             "answered as a voice call instead of serial modem call.");
                     default:
@@ -109,7 +113,7 @@ namespace GaldaTor
             Console.ReadLine();
         }
 
-        public void ClosePort()
+        public override void ClosePort()
         {
             // Hang up first, while the port is still open. CloseModem fails once the base port is
             // closed.

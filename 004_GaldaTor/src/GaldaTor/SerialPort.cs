@@ -19,7 +19,7 @@ namespace GaldaTor
         int _BaudRate = 0;
         int _ComPort = 0;
 
-        QUATENOR.Commdrv.CdrvLibNet.CommStatus _Status;
+        protected QUATENOR.Commdrv.CdrvLibNet.CommStatus _Status;
 
         // Manage the Queue of events that is comprised of user and device input
         IEventQueue _EventQueue;
@@ -67,6 +67,12 @@ namespace GaldaTor
             else
             {
                 MessageBoxResult result = MessageBox.Show("Failure - COM Port NOT Connected");
+
+                // No reader thread on a port that did not open or connect: the port is let go, and
+                // ShutDown has no thread to wait for.
+                _Port.CloseComPort();
+                _TargetPortDataAvailableEvent.Set();
+                return;
             }
 
             // Only return characters after a timeout
@@ -227,7 +233,7 @@ namespace GaldaTor
                 }
             }
         }
-        public void ClosePort()
+        public virtual void ClosePort()
         {
             if ((_Status = _Port.CloseComPort()) != QUATENOR.Commdrv.CdrvLibNet.CommStatus.NoError)
             {
@@ -260,7 +266,7 @@ namespace GaldaTor
         {
             QUATENOR.Commdrv.CdrvLibNet.CommStatus Status;
 
-            if ((Status = _Port.SendFiles(QUATENOR.Commdrv.CdrvLibNet.FileXferProt.Xmodem1k, FilePathName, true)) != QUATENOR.Commdrv.CdrvLibNet.CommStatus.NoError)
+            if ((Status = _Port.SendFiles(QUATENOR.Commdrv.CdrvLibNet.FileXferProt.Ymodem, FilePathName, true)) != QUATENOR.Commdrv.CdrvLibNet.CommStatus.NoError)
             {
                 string msg = "Send File Transfer Error =>" + Status.ToString();
                 MessageBox.Show(msg);
@@ -271,7 +277,7 @@ namespace GaldaTor
         {
             QUATENOR.Commdrv.CdrvLibNet.CommStatus Status;
 
-            if ((Status = _Port.ReceiveFiles(QUATENOR.Commdrv.CdrvLibNet.FileXferProt.Xmodem1k, _YModemReceiveDirectory, true)) != QUATENOR.Commdrv.CdrvLibNet.CommStatus.NoError)
+            if ((Status = _Port.ReceiveFiles(QUATENOR.Commdrv.CdrvLibNet.FileXferProt.Ymodem, _YModemReceiveDirectory, true)) != QUATENOR.Commdrv.CdrvLibNet.CommStatus.NoError)
             {
                 string msg = "Receive File Transfer Error =>" + Status.ToString();
                 MessageBox.Show(msg);
@@ -307,7 +313,7 @@ namespace GaldaTor
                     //
                     // Put data onto queue
                     //
-                    if (RxData != "")
+                    if (!String.IsNullOrEmpty(RxData))
                     {
                         Console.WriteLine("***WespToWin*** <<<<<<<<<<<<<<<<<<<<<<<< Reading Data from SerialPort Module: {0}", RxData);
                         _EventQueue.Put(Source.TARGET, RxData);
@@ -318,6 +324,9 @@ namespace GaldaTor
             {
                 LogException( System.Reflection.MethodBase.GetCurrentMethod().Name );
                 Debug.Assert(false, "Serial Port thread exception:", e.Message);
+
+                // The thread ends here too, so ShutDown must not wait for it.
+                _TargetPortDataAvailableEvent.Set();
             }
         }
 

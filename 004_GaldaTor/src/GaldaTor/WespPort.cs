@@ -125,9 +125,16 @@ namespace GaldaTor
                 //Return Something to client.
                 string ErrorMessage = "WespPort: ";
                 ErrorMessage += e.Message;
-                // The client gets "failure", then WespToWin is told so it can deal with the
-                // interrupted transaction.
-                ResponseToClient("failure", encoder, clientStream, e.Message);
+                // The client gets "failure" if it is still there, then WespToWin is told so it can
+                // deal with the interrupted transaction.
+                try
+                {
+                    ResponseToClient("failure", encoder, clientStream, e.Message);
+                }
+                catch (Exception)
+                {
+                    LogException(MethodBase.GetCurrentMethod().Name, "Part 3");
+                }
                 _Parent.HandleTransactionError();
             }
             finally

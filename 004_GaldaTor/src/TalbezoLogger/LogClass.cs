@@ -76,7 +76,7 @@ namespace TalbezoLogger
                         ClientLogFilePath = LogFilePathName;
 
                         LogFilePathName += "\\";
-                        LogFilePathName += GetServerLogName();
+                        LogFilePathName += string.Format("{0}-{1}.log", TALBEZO_CLIENT_LOG_FILE_NAME, GetTimeForFilename());
                         AttachTraceListener(LogFilePathName);
 
                         CreateClientLog();

@@ -62,49 +62,55 @@ namespace YModem
       LogClass.LogFile(LogClass.LogFilter.LEVEL_5, "In Arbiter::ArbiterDatareceived: ", "After Monitor.Enter", LogClass.LogType.CUSTOMER_SITE);
       LogClass.LogFile(LogClass.LogFilter.LEVEL_5, "Arbiter Mode: ", _ArbiterMode.ToString(), LogClass.LogType.CUSTOMER_SITE);
 
-      switch (_ArbiterMode)
+      // Released in finally, so a handler that throws does not keep the static lock held.
+      try
       {
-        case ArbiterMode.DIRECT:
-            {
-                string text = Debug_GetStringFromPort();
-                _Parent._Parent.PortDataReceivedFunc( this, null );
-            }
-            break;
+        switch (_ArbiterMode)
+        {
+          case ArbiterMode.DIRECT:
+              {
+                  string text = Debug_GetStringFromPort();
+                  _Parent._Parent.PortDataReceivedFunc( this, null );
+              }
+              break;
 
-        case ArbiterMode.YMODEM_TX_OUTER:
-            {
-                string text = Debug_GetStringFromPort();
-                _Parent.Port_DataSendYModemOuter( this, null );
-            }
-            break;
+          case ArbiterMode.YMODEM_TX_OUTER:
+              {
+                  string text = Debug_GetStringFromPort();
+                  _Parent.Port_DataSendYModemOuter( this, null );
+              }
+              break;
 
-        case ArbiterMode.YMODEM_RX_OUTER:
-            {
-                string text = Debug_GetStringFromPort();
-                _Parent.Port_DataReceivedYModemOuter( this, null );
-            }
-            break;
+          case ArbiterMode.YMODEM_RX_OUTER:
+              {
+                  string text = Debug_GetStringFromPort();
+                  _Parent.Port_DataReceivedYModemOuter( this, null );
+              }
+              break;
 
-        case ArbiterMode.YMODEM_TX_INNER:
-            {
-                string text = Debug_GetStringFromPort();
-                _Parent.Port_DataReceived( this, null );
-            }
-            break;
+          case ArbiterMode.YMODEM_TX_INNER:
+              {
+                  string text = Debug_GetStringFromPort();
+                  _Parent.Port_DataReceived( this, null );
+              }
+              break;
 
-        case ArbiterMode.YMODEM_RX_INNER:
-            {
-                string text = Debug_GetStringFromPort();
-                _Parent.Port_DataReceived( this, null );
-            }
-            break;
+          case ArbiterMode.YMODEM_RX_INNER:
+              {
+                  string text = Debug_GetStringFromPort();
+                  _Parent.Port_DataReceived( this, null );
+              }
+              break;
 
-        default:
-            Debug.Assert( false, "Arbiter mode used is not defined" );
-            break;
+          default:
+              Debug.Assert( false, "Arbiter mode used is not defined" );
+              break;
+        }
       }
-
-      Monitor.Exit( _ArbiterLock );
+      finally
+      {
+        Monitor.Exit( _ArbiterLock );
+      }
 
       LogClass.LogFile(LogClass.LogFilter.LEVEL_5, "Exiting Arbiter::ArbiterDatareceived: ", "", LogClass.LogType.CUSTOMER_SITE);
     }
@@ -112,6 +118,8 @@ namespace YModem
     private static object _ArbiterLock = new object();
     private static object _PortLock = new object();
     private ArbiterMode _ArbiterMode = ArbiterMode.DIRECT;
+    // The last read ended on the first 0xFF of a stuffed pair, whose second 0xFF begins the next.
+    private bool _PairSplit = false;
 
     private YModem _Parent = null;
     private Thread _thread = null;
@@ -207,16 +215,26 @@ namespace YModem
 
             int indexTemp = 0;
             int DeStuffCount = 0;
+            bool PairSplit = _PairSplit;
+            _PairSplit = false;
 
             for( int index = 0; index < length; index++ )
             {
                 if( InBuffer[index] == 0xFF )
                 {
-                    if( index + 1 < length && InBuffer[index + 1] == 0xFF )
+                    if( index == 0 && PairSplit )
+                    {
+                        TempData[indexTemp++] = 0xFF;
+                    }
+                    else if( index + 1 < length && InBuffer[index + 1] == 0xFF )
                     {
                         TempData[indexTemp++] = 0xFF;
                         index++;
                         DeStuffCount++;
+                    }
+                    else
+                    {
+                        _PairSplit = index + 1 == length;
                     }
                 }
                 else
@@ -225,7 +243,7 @@ namespace YModem
                 }
             }
 
-            int TargetLength = length - DeStuffCount;
+            int TargetLength = indexTemp;
 
             TargetData = new Byte[TargetLength];
             Array.Resize( ref TargetData, TargetLength );
